@@ -11,7 +11,7 @@ namespace CityPushConsole
         /// <summary>
         /// 用户上下线状态管理
         /// </summary>
-        protected ConcurrentDictionary<string, List<string>> userSessionDic = new ConcurrentDictionary<string, List<string>>();
+        protected static ConcurrentDictionary<string, List<string>> userSessionDic = new ConcurrentDictionary<string, List<string>>();
 
         protected override void OnClose(CloseEventArgs e)
         {

@@ -4,7 +4,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using CityServerStub;
-using WebSocketSharp;
+using System.Net.WebSockets;
+using System.Text;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -92,20 +93,48 @@ namespace CityPushConsole.Tests
     }
 
     /// <summary>
-    /// websocket-sharp 客户端，收下的消息排队待查
+    /// WebSocket 客户端，收下的消息排队待查。
+    /// 不用 websocket-sharp 的客户端：它在 .NET 上若于打开连接时就收到消息，会以 Delegate.BeginInvoke 抛出 PlatformNotSupportedException
     /// </summary>
     public sealed class Client : IDisposable
     {
-        public readonly WebSocket Socket;
+        private readonly ClientWebSocket socket = new ClientWebSocket();
         private readonly BlockingCollection<string> received = new BlockingCollection<string>();
 
         public Client(string path)
         {
-            Socket = new WebSocket("ws://localhost:4649" + path);
-            Socket.Log.Output = (data, file) => { };
-            Socket.OnMessage += (s, e) => received.Add(e.Data);
-            Socket.Connect();
-            Assert.Equal(WebSocketState.Open, Socket.ReadyState);
+            socket.ConnectAsync(new Uri("ws://localhost:4649" + path), CancellationToken.None).Wait();
+            Task.Run(Receive);
+        }
+
+        private async Task Receive()
+        {
+            var buffer = new byte[65536];
+            var message = new MemoryStream();
+            while (true)
+            {
+                WebSocketReceiveResult result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                if (result.MessageType == WebSocketMessageType.Close)
+                {
+                    return;
+                }
+                message.Write(buffer, 0, result.Count);
+                if (result.EndOfMessage)
+                {
+                    received.Add(Encoding.UTF8.GetString(message.ToArray()));
+                    message.SetLength(0);
+                }
+            }
+        }
+
+        public void Send(string text)
+        {
+            socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+        }
+
+        public void Close(int code = 1000)
+        {
+            socket.CloseOutputAsync((WebSocketCloseStatus)code, "", CancellationToken.None).Wait();
         }
 
         public string Next(int timeout = 5000)
@@ -122,7 +151,7 @@ namespace CityPushConsole.Tests
 
         public void Dispose()
         {
-            ((IDisposable)Socket).Dispose();
+            socket.Dispose();
         }
     }
 }

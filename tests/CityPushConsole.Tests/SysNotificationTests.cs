@@ -1,0 +1,53 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CityPushConsole.Tests
+{
+    public class SysNotificationTests
+    {
+        private const string Handheld = "&sys=%E6%89%8B%E6%8C%81%E7%B3%BB%E7%BB%9F"; // 手持系统
+
+        [Fact]
+        public void SysNotificationJob()
+        {
+            using var run = new ProgramRun();
+            using var admin = new Client("/SysNotification?name=admin");
+            using var other = new Client("/SysNotification?name=other");
+            var h1 = new Client("/SysNotification?name=h1&senderName=H1&head=h1.png" + Handheld);
+            run.Until(() => run.CityServer.UserStates.GetValueOrDefault("h1") == "1");
+            // websocket-sharp 在 .NET 上会断开 OnOpen 结束前就发来消息的连接，先等 OnOpen 收尾
+            Thread.Sleep(500);
+
+            h1.Send("{\"msgType\":\"GPS断开\",\"msgContent\":\"GPS信号丢失\",\"sender\":\"h1\",\"receiver\":\"admin\"}");
+            string firstMsg = admin.Next(); System.IO.File.WriteAllText("/tmp/out.txt", run.Output);
+            JObject gpsLost = JObject.Parse(firstMsg);
+            Assert.Equal("GPS信号丢失", (string)gpsLost["msgContent"]);
+            Assert.Equal("h1.png", (string)gpsLost["senderHead"]);
+            Assert.Equal((string)run.CityServer.SysNotifications.Single()["msgId"], (string)gpsLost["msgId"]);
+            other.NoMore(0);
+            h1.NoMore(0);
+
+            h1.Send("不是JSON");
+            h1.Send("{\"msgType\":\"其他\",\"receiver\":\"ALL\"}");
+            admin.NoMore();
+            other.NoMore(0);
+            Assert.Single(run.CityServer.SysNotifications);
+
+            h1.Close(4999);
+            foreach (var client in new[] { admin, other })
+            {
+                JObject exit = JObject.Parse(client.Next());
+                Assert.Equal("用户手动退出APP", (string)exit["msgContent"]);
+                Assert.Equal("h1", (string)exit["sender"]);
+            }
+            run.Until(() => run.CityServer.UserStates["h1"] == "0");
+
+            new Client("/SysNotification?name=h2" + Handheld).Close();
+            JObject abnormal = JObject.Parse(admin.Next());
+            Assert.Equal("用户异常退出APP", (string)abnormal["msgContent"]);
+            Assert.Equal("-1", (string)abnormal["sender"]);
+            Assert.Equal("ALL", (string)abnormal["receiver"]);
+            run.Until(() => run.CityServer.UserStates["h2"] == "0");
+        }
+    }
+}
