@@ -49,7 +49,7 @@ namespace CityPushConsole
         /// </summary>
         private static ConcurrentBag<string> isRequestingList = new ConcurrentBag<string>();
 
-        private Thread ListenThread;
+        private static Thread ListenThread;
 
         protected override void OnOpen()
         {
@@ -165,6 +165,7 @@ namespace CityPushConsole
                 return;
             }
             ListenThread = new Thread(GetNotificationThread);
+            ListenThread.IsBackground = true;
             ListenThread.Start();
         }
 
@@ -193,10 +194,7 @@ namespace CityPushConsole
                             continue;
                         }
                         List<IWebSocketSession> sessions = new List<IWebSocketSession>();
-                        foreach (string sessionId in sessionIds)
-                        {
-                            sessions.AddRange(Utils.GetSeesionsIdByUid(Sessions, userPlatformSessionIdsDic, key));
-                        }
+                        sessions.AddRange(Utils.GetSeesionsIdByUid(Sessions, userPlatformSessionIdsDic, key));
                         if (sessions.Count == 0)
                         {
                             continue;
@@ -281,7 +279,7 @@ namespace CityPushConsole
                         session.Context.WebSocket.Send(result);
                     }
                 }
-                MsgDic.TryUpdate(key, result, result);
+                MsgDic.TryUpdate(key, result, preMsg);
             }
             catch (Exception ex)
             {

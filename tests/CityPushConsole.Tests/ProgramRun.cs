@@ -94,7 +94,7 @@ namespace CityPushConsole.Tests
 
     /// <summary>
     /// WebSocket 客户端，收下的消息排队待查。
-    /// 不用 websocket-sharp 的客户端：它在 .NET 上若于打开连接时就收到消息，会以 Delegate.BeginInvoke 抛出 PlatformNotSupportedException
+    /// 不用 websocket-sharp 的客户端：它在 .NET 上若于打开连接时就收到消息，会以 Delegate.BeginInvoke 抛出 PlatformNotSupportedException。
     /// </summary>
     public sealed class Client : IDisposable
     {
@@ -105,6 +105,8 @@ namespace CityPushConsole.Tests
         {
             socket.ConnectAsync(new Uri("ws://localhost:4649" + path), CancellationToken.None).Wait();
             Task.Run(Receive);
+            // websocket-sharp 在 .NET 上同样会断开服务端 OnOpen 结束前就发来消息的连接，先等 OnOpen 收尾
+            Thread.Sleep(300);
         }
 
         private async Task Receive()

@@ -15,12 +15,11 @@ namespace CityPushConsole.Tests
             using var other = new Client("/SysNotification?name=other");
             var h1 = new Client("/SysNotification?name=h1&senderName=H1&head=h1.png" + Handheld);
             run.Until(() => run.CityServer.UserStates.GetValueOrDefault("h1") == "1");
-            // websocket-sharp 在 .NET 上会断开 OnOpen 结束前就发来消息的连接，先等 OnOpen 收尾
-            Thread.Sleep(500);
+            // OnOpen 在记下在线状态后还要解析城管服务器的回复（程序里头一次用 Json.NET），再多等一会
+            Thread.Sleep(1000);
 
             h1.Send("{\"msgType\":\"GPS断开\",\"msgContent\":\"GPS信号丢失\",\"sender\":\"h1\",\"receiver\":\"admin\"}");
-            string firstMsg = admin.Next(); System.IO.File.WriteAllText("/tmp/out.txt", run.Output);
-            JObject gpsLost = JObject.Parse(firstMsg);
+            JObject gpsLost = JObject.Parse(admin.Next());
             Assert.Equal("GPS信号丢失", (string)gpsLost["msgContent"]);
             Assert.Equal("h1.png", (string)gpsLost["senderHead"]);
             Assert.Equal((string)run.CityServer.SysNotifications.Single()["msgId"], (string)gpsLost["msgId"]);
