@@ -3,9 +3,9 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using CityServerStub;
 using System.Net.WebSockets;
 using System.Text;
+using CityServerStub;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
