@@ -32,6 +32,13 @@ namespace CityPushConsole.Tests
             other.NoMore(0);
             Assert.Single(run.CityServer.SysNotifications);
 
+            h1.Send("{\"msgType\":\"APP退出\",\"msgContent\":\"退出\",\"sender\":\"h1\",\"receiver\":\"ALL\"}");
+            foreach (var client in new[] { admin, other, h1 })
+            {
+                Assert.Equal("退出", (string)JObject.Parse(client.Next())["msgContent"]);
+            }
+            Assert.Equal(2, run.CityServer.SysNotifications.Count);
+
             h1.Close(4999);
             foreach (var client in new[] { admin, other })
             {
