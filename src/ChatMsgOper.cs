@@ -48,7 +48,7 @@ namespace CityPushConsole
                     return;
                 }
                 string msg = data == null ? "" : Uri.EscapeDataString(data);
-                string cityServiceUrl = cityServer + "/CityInterface/Services/Peldavia_MapGISCitySvr_MobileBusiness/REST/ThreePartREST.svc/WebSocket/RecordChatMsg?msg=" + msg + "&sender=" + sender + "&receiver=" + receiver;
+                string cityServiceUrl = cityServer + "/CityInterface/Services/Peldavia_MapGISCitySvr_MobileBusiness/REST/ThreePartREST.svc/WebSocket/RecordChatMsg?msg=" + msg + "&sender=" + Uri.EscapeDataString(sender ?? "") + "&receiver=" + Uri.EscapeDataString(receiver);
                 HttpWebRequest webRequest = WebRequest.Create(cityServiceUrl) as HttpWebRequest;
                 webRequest.Method = "GET";
                 webRequest.ContentType = "application/json";
@@ -138,7 +138,7 @@ namespace CityPushConsole
                 {
                     return;
                 }
-                string cityServiceUrl = cityServer + "/CityInterface/Services/Peldavia_MapGISCitySvr_MobileBusiness/REST/ThreePartREST.svc/Websocket/RecordUserOffLineTime?datetime=" + datetime + "&username=" + username;
+                string cityServiceUrl = cityServer + "/CityInterface/Services/Peldavia_MapGISCitySvr_MobileBusiness/REST/ThreePartREST.svc/Websocket/RecordUserOffLineTime?datetime=" + datetime + "&username=" + Uri.EscapeDataString(username ?? "");
                 HttpWebRequest webRequest = WebRequest.Create(cityServiceUrl) as HttpWebRequest;
                 webRequest.Method = "GET";
                 webRequest.ContentType = "application/json";

@@ -298,7 +298,7 @@ namespace CityPushConsole
         {
             try
             {
-                string id = Program.cityServer+ "/CityInterface/Services/Peldavia_MapGISCitySvr_NewNotification/REST/NewNotificationREST.svc/GetMyNotifications?userID=" + uid + "&subSystem="+ platform + "&tag=";
+                string id = Program.cityServer+ "/CityInterface/Services/Peldavia_MapGISCitySvr_NewNotification/REST/NewNotificationREST.svc/GetMyNotifications?userID=" + Uri.EscapeDataString(uid) + "&subSystem="+ Uri.EscapeDataString(platform ?? "") + "&tag=";
                 HttpWebRequest hwr = WebRequest.Create(id) as HttpWebRequest;
                 hwr.Method = "GET";
                 hwr.ContentType = "application/json";

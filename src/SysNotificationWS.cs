@@ -100,7 +100,7 @@ namespace CityPushConsole
 
         private void UpdateUserState(string uid,string state)
         {
-            string url = Program.cityServer + "/CityInterface/rest/services/WebSocket.svc/WebSocket/UpdateUserState?uid=" + uid + "&isOnline=" + state;
+            string url = Program.cityServer + "/CityInterface/rest/services/WebSocket.svc/WebSocket/UpdateUserState?uid=" + Uri.EscapeDataString(uid ?? "") + "&isOnline=" + state;
             Utils.RequestGetStatus(url);
         }
 

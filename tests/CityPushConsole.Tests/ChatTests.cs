@@ -22,10 +22,11 @@ namespace CityPushConsole.Tests
             using var bob = new Client("/Chat?name=bob&nickName=Bob");
             AssertTip(alice.Next(), "bob", "上线");
             AssertTip(bob.Next(), "bob", "上线");
-            var carol = new Client("/Chat?name=carol&nickName=Carol");
-            AssertTip(alice.Next(), "carol", "上线");
-            AssertTip(bob.Next(), "carol", "上线");
-            AssertTip(carol.Next(), "carol", "上线");
+            // 名字带 & 也要原样记到城管服务器
+            var carol = new Client("/Chat?name=carol%26co&nickName=Carol");
+            AssertTip(alice.Next(), "carol&co", "上线");
+            AssertTip(bob.Next(), "carol&co", "上线");
+            AssertTip(carol.Next(), "carol&co", "上线");
 
             string single = "{\"chatType\":\"singleChat\",\"toUserID\":\"bob\",\"name\":\"alice\",\"content\":{\"text\":\"hi bob\"}}";
             alice.Send(single);
@@ -39,7 +40,7 @@ namespace CityPushConsole.Tests
             Assert.Equal(group, bob.Next());
             Assert.Equal(group, carol.Next());
             run.Until(() => run.CityServer.ChatMsgs.Count == 2);
-            Assert.Equal(new[] { group, "carol", "ALL" }, run.CityServer.ChatMsgs[1]);
+            Assert.Equal(new[] { group, "carol&co", "ALL" }, run.CityServer.ChatMsgs[1]);
 
             alice.Send("{\"chatType\":\"singleChat\",\"name\":\"alice\",\"content\":{\"text\":\"to nobody\"}}");
             alice.NoMore();
@@ -48,9 +49,9 @@ namespace CityPushConsole.Tests
             Assert.Equal(2, run.CityServer.ChatMsgs.Count);
 
             carol.Close();
-            AssertTip(alice.Next(), "carol", "下线");
-            AssertTip(bob.Next(), "carol", "下线");
-            run.Until(() => run.CityServer.OffLineTimes.ContainsKey("carol"));
+            AssertTip(alice.Next(), "carol&co", "下线");
+            AssertTip(bob.Next(), "carol&co", "下线");
+            run.Until(() => run.CityServer.OffLineTimes.ContainsKey("carol&co"));
             Assert.False(run.CityServer.OffLineTimes.ContainsKey("alice"));
         }
     }

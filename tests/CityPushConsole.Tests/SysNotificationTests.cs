@@ -48,12 +48,12 @@ namespace CityPushConsole.Tests
             }
             run.Until(() => run.CityServer.UserStates["h1"] == "0");
 
-            new Client("/SysNotification?name=h2" + Handheld).Close();
+            new Client("/SysNotification?name=h%262" + Handheld).Close();
             JObject abnormal = JObject.Parse(admin.Next());
             Assert.Equal("用户异常退出APP", (string)abnormal["msgContent"]);
             Assert.Equal("-1", (string)abnormal["sender"]);
             Assert.Equal("ALL", (string)abnormal["receiver"]);
-            run.Until(() => run.CityServer.UserStates["h2"] == "0");
+            run.Until(() => run.CityServer.UserStates.GetValueOrDefault("h&2") == "0");
         }
     }
 }
