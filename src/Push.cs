@@ -47,7 +47,7 @@ namespace CityPushConsole
         /// <summary>
         /// 正在请求的集合
         /// </summary>
-        private static ConcurrentBag<string> isRequestingList = new ConcurrentBag<string>();
+        private static ConcurrentDictionary<string, bool> isRequestingList = new ConcurrentDictionary<string, bool>();
 
         private static Thread ListenThread;
 
@@ -180,8 +180,8 @@ namespace CityPushConsole
                     foreach (string uidKey in uids)
                     {
                         string[] kArr = uidKey.Split('-');
-                        string uid = kArr[0];
-                        string platform = kArr.Length==2?kArr[1]:"";
+                        string platform = kArr[kArr.Length - 1];
+                        string uid = uidKey.Substring(0, uidKey.Length - platform.Length - 1);
                         string key = uid + "-" + platform;
 
                         List<string> sessionIds = new List<string>();
@@ -199,7 +199,7 @@ namespace CityPushConsole
                         {
                             continue;
                         }
-                        if (isRequestingList.Contains(key))
+                        if (isRequestingList.ContainsKey(key))
                         {
                             Thread.Sleep(1000);
                             continue;
@@ -229,11 +229,10 @@ namespace CityPushConsole
                 PushCallBack callback = stateInfo as PushCallBack;
 
                 string key = callback.uid + "-" + callback.platform;
-                if (isRequestingList.Contains(key))
+                if (isRequestingList.ContainsKey(key))
                 {
                     return;
                 }
-                isRequestingList.Add(key);
                 List<IWebSocketSession> sessions = callback.sessions;
                 if (sessions == null || sessions.Count == 0)
                 {
@@ -252,8 +251,9 @@ namespace CityPushConsole
                 {
                     return;
                 }
+                isRequestingList.TryAdd(key, true);
                 string result = GetMyNotifications(callback.uid, callback.platform);
-                bool isDone = isRequestingList.TryTake(out key);
+                bool isDone = isRequestingList.TryRemove(key, out _);
                 if (!isDone)
                 {
                     return;

@@ -7,7 +7,7 @@ namespace CityPushConsole.Tests
     {
         private static string GpsLost(string text)
         {
-            return "{\"msgType\":\"GPS断开\",\"msgContent\":\"" + text + "\",\"sender\":\"admin\",\"receiver\":\"u1\"}";
+            return "{\"msgType\":\"GPS断开\",\"msgContent\":\"" + text + "\",\"sender\":\"admin\",\"receiver\":\"u-1\"}";
         }
 
         [Fact]
@@ -18,9 +18,10 @@ namespace CityPushConsole.Tests
             sender.Send(GpsLost("第一条"));
             run.Until(() => run.CityServer.SysNotifications.Count == 1);
 
-            using var first = new Client("/Push?name=u1&platform=app");
+            // 名字带连字符也要轮询
+            using var first = new Client("/Push?name=u-1&platform=app");
             Assert.Equal("第一条", (string)JArray.Parse(first.Next()).Single()["msgContent"]);
-            using var second = new Client("/Push?name=u1&platform=app");
+            using var second = new Client("/Push?name=u-1&platform=app");
             Assert.Equal("第一条", (string)JArray.Parse(second.Next()).Single()["msgContent"]);
             // 轮询先记下现有通知，之后的变化才会推送
             Thread.Sleep(3000);
