@@ -121,7 +121,7 @@ namespace CityPushConsole
                     endLine = startLine + pageNum - 1;
                 }
                 startLine = allMsg.Length - startLine -1;
-                endLine = allMsg.Length- endLine- 1;
+                endLine = Math.Max(allMsg.Length- endLine- 1, 0);
                 for (int i = startLine; i >= endLine; i--)
                 {
                     lastMsg.Add(allMsg[i]);

@@ -126,7 +126,7 @@ namespace CityPushConsole
 
             string receiverId = sysNotification.receiver;
             // The literal "ALL" is the only receiver value that broadcasts; the comparison is
-            // case-sensitive and a null receiver falls through to the per-user lookup.
+            // case-sensitive and a null receiver falls through to the per-user lookup, which finds no one.
             if ("ALL".Equals(receiverId))
             {
                 sessionManager.Broadcast(text);
@@ -157,8 +157,8 @@ namespace CityPushConsole
         {
             var seesions = new List<IWebSocketSession>();
 
-            // Looking up a null uid throws here, because ConcurrentDictionary rejects null keys.
-            if (!userSessionDic.ContainsKey(uid))
+            // ConcurrentDictionary rejects null keys, so a null uid finds no sessions.
+            if (uid == null || !userSessionDic.ContainsKey(uid))
             {
                 return seesions;
             }
