@@ -104,7 +104,7 @@ namespace CityPushConsole
         {
             string uid = this.Context.QueryString["name"];
             string nickName = this.Context.QueryString["nickName"];
-            TxtCityMsg onlineTxtMsg = new TxtCityMsg(
+            TxtCityMsg offlineTxtMsg = new TxtCityMsg(
                 new TxtContent("下线")
                 , "text"
                 , "tip"
@@ -114,7 +114,7 @@ namespace CityPushConsole
                 , uid
                 , "ALL"
                 );
-            string msg = JsonConvert.SerializeObject(onlineTxtMsg);
+            string msg = JsonConvert.SerializeObject(offlineTxtMsg);
             Sessions.Broadcast(msg);
         }
     }
