@@ -298,8 +298,8 @@ namespace CityPushConsole
         {
             try
             {
-                string id = Program.cityServer+ "/CityInterface/Services/Peldavia_MapGISCitySvr_NewNotification/REST/NewNotificationREST.svc/GetMyNotifications?userID=" + Uri.EscapeDataString(uid) + "&subSystem="+ Uri.EscapeDataString(platform ?? "") + "&tag=";
-                HttpWebRequest hwr = WebRequest.Create(id) as HttpWebRequest;
+                string url = Program.cityServer+ "/CityInterface/Services/Peldavia_MapGISCitySvr_NewNotification/REST/NewNotificationREST.svc/GetMyNotifications?userID=" + Uri.EscapeDataString(uid) + "&subSystem="+ Uri.EscapeDataString(platform ?? "") + "&tag=";
+                HttpWebRequest hwr = WebRequest.Create(url) as HttpWebRequest;
                 hwr.Method = "GET";
                 hwr.ContentType = "application/json";
                 string result = "";
