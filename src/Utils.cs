@@ -87,10 +87,10 @@ namespace CityPushConsole
                 string errMsg = "";
                 // An empty reply deserializes to null, which leads to returning "" rather than
                 // throwing.
-                Status statusCode = JsonConvert.DeserializeObject<Status>(result);
-                if (statusCode != null)
+                Status status = JsonConvert.DeserializeObject<Status>(result);
+                if (status != null)
                 {
-                    errMsg = statusCode.errMsg;
+                    errMsg = status.errMsg;
                 }
                 if (!string.IsNullOrWhiteSpace(errMsg))
                 {
@@ -100,7 +100,7 @@ namespace CityPushConsole
 
                 // Returns the service's info field, or "" when the reply could not be read or the
                 // request failed.
-                return statusCode != null ? statusCode.info : "";
+                return status != null ? status.info : "";
             }
             catch (Exception ex)
             {
@@ -252,14 +252,14 @@ namespace CityPushConsole
         {
             try
             {
-                string info = RequestGetStr(url);
+                string result = RequestGetStr(url);
                 string errMsg = "";
                 // A reply that is not valid Status JSON throws here and is logged by the catch
                 // rather than propagated.
-                Status statusCode = JsonConvert.DeserializeObject<Status>(info);
-                if (statusCode != null)
+                Status status = JsonConvert.DeserializeObject<Status>(result);
+                if (status != null)
                 {
-                    errMsg = statusCode.errMsg;
+                    errMsg = status.errMsg;
                 }
                 if (!string.IsNullOrWhiteSpace(errMsg))
                 {
