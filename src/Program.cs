@@ -25,18 +25,15 @@ namespace CityPushConsole
             var httpsv = new HttpServer(4649);
             httpsv.Log.Level = WebSocketSharp.LogLevel.Trace;
 
-            bool ableNewMessageTip = Utils.IsAbleNewMessageTip();
-            if (ableNewMessageTip)
+            if (Utils.IsAbleNewMessageTip())
             {
                 httpsv.AddWebSocketService<Push>("/Push");
             }
-            bool ableRoomChat = Utils.IsAbleRoomChat();
-            if (ableRoomChat)
+            if (Utils.IsAbleRoomChat())
             {
                 httpsv.AddWebSocketService<Chat>("/Chat");
             }
-            bool ableSysNotification = Utils.IsAbleSysNotification();
-            if (ableSysNotification)
+            if (Utils.IsAbleSysNotification())
             {
                 httpsv.AddWebSocketService<SysNotificationWS>("/SysNotification");
             }

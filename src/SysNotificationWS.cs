@@ -57,7 +57,6 @@ namespace CityPushConsole
             string data = e.Data;
             Utils.WriteLog(data);
             SysNotification sysNotification;
-            string head;
             try
             {
                 sysNotification = JsonConvert.DeserializeObject<SysNotification>(data);
@@ -71,8 +70,7 @@ namespace CityPushConsole
             {
                 return;
             }
-            head = Context.QueryString["head"];
-            sysNotification.senderHead = head;
+            sysNotification.senderHead = Context.QueryString["head"];
             switch (sysNotification.msgType)
             {
                 case "APP退出":
