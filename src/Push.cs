@@ -176,13 +176,12 @@ namespace CityPushConsole
             {
                 try
                 {
-                    List<string> uids = new List<string>(userPlatformSessionIdsDic.Keys);
-                    foreach (string uidKey in uids)
+                    List<string> keys = new List<string>(userPlatformSessionIdsDic.Keys);
+                    foreach (string key in keys)
                     {
-                        string[] kArr = uidKey.Split('-');
+                        string[] kArr = key.Split('-');
                         string platform = kArr[kArr.Length - 1];
-                        string uid = uidKey.Substring(0, uidKey.Length - platform.Length - 1);
-                        string key = uid + "-" + platform;
+                        string uid = key.Substring(0, key.Length - platform.Length - 1);
 
                         List<string> sessionIds = new List<string>();
                         if (userPlatformSessionIdsDic.ContainsKey(key))
