@@ -90,10 +90,10 @@ namespace CityPushConsole
             }
         }
 
-        private void AppExit(SysNotification errOffLine)
+        private void AppExit(SysNotification appExit)
         {
-            errOffLine.msgId = Utils.RecordSysNotification(errOffLine);
-            Utils.PushSysNotification2User(Sessions, userSessionDic, errOffLine);
+            appExit.msgId = Utils.RecordSysNotification(appExit);
+            Utils.PushSysNotification2User(Sessions, userSessionDic, appExit);
         }
 
         private void UpdateUserState(string uid,string state)
